@@ -21,7 +21,7 @@ namespace Selronix.RestCom
 
         const string HeadSep = "@=>";
 
-        public static String cleanForJSON(String s)
+        public static String cleanForJSON(this String s)
         {
 
             if (s == null || s.Length == 0)
@@ -117,7 +117,7 @@ namespace Selronix.RestCom
 
 
         #region SerializeJSON
-        public static string SerializeJSON(object obj)
+        public static string SerializeJSON(this object obj)
         {
             var sr = new DataContractJsonSerializer(obj.GetType(), new DataContractJsonSerializerSettings()
             {
@@ -152,7 +152,7 @@ namespace Selronix.RestCom
         #endregion
 
         #region DeserializeJSON
-        public static T DeserializeJSON<T>(string json)
+        public static T DeserializeJSON<T>(this string json)
         {
             T obj = Activator.CreateInstance<T>();
             MemoryStream ms = new MemoryStream(Encoding.Unicode.GetBytes(json));
@@ -173,7 +173,7 @@ namespace Selronix.RestCom
             return retval;
         }
 
-        public static object DeserializeJSON(string json, Type aType)
+        public static object DeserializeJSON(this string json, Type aType)
         {
             object obj;
 

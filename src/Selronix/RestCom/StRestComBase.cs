@@ -880,6 +880,11 @@ namespace Selronix.RestCom
       _LogLevel = aLogLevel;
     }
 
+    public object DoCustom(string aRequest, object aData)
+    {
+      throw new NotSupportedException();
+    }
+
     [DataContract]
     private class _XParams
     {
