@@ -1,0 +1,89 @@
+using System;
+using System.Runtime.Serialization;
+using Selronix.RestCom;
+using Xunit;
+
+namespace CSSCOM.Tests
+{
+    [DataContract]
+    public class Item
+    {
+        [DataMember] public string Name { get; set; }
+        [DataMember] public int Count { get; set; }
+    }
+
+    public class Plain
+    {
+        public string Name { get; set; }
+        public int Count { get; set; }
+        public DateTime When { get; set; }
+    }
+
+    public class SerializeTests
+    {
+        [Theory]
+        [InlineData("JSON")]
+        [InlineData("XML")]
+        public void R7_SerializeKeepsTypeHeaderAndRoundTrips(string format)
+        {
+            string text = STLittleSerialize.Serialize(new Item { Name = "a@=>b\"/", Count = 3 }, format);
+            Assert.Contains("\"Format\":\"" + format + "\"", text);
+            var back = Assert.IsType<Item>(STLittleSerialize.Deserialize(text));
+            Assert.Equal("a@=>b\"/", back.Name);
+            Assert.Equal(3, back.Count);
+        }
+
+        [Fact]
+        public void R7_SerializeRejectsUnknownFormatAndType()
+        {
+            Assert.Throws<ArgumentException>(() => STLittleSerialize.Serialize(new Item(), "YAML"));
+            string text = STLittleSerialize.Serialize(new Item(), "JSON").Replace(typeof(Item).FullName, "No.Such.Type");
+            Assert.Throws<ArgumentException>(() => STLittleSerialize.Deserialize(text));
+            Assert.Null(STLittleSerialize.Deserialize("{}"));
+        }
+
+        [Fact]
+        public void R7_SetObjPropertyFromJSONSetsKnownAndReportsUnknown()
+        {
+            var plain = new Plain();
+            Assert.False(STLittleSerialize.SetObjPropertyFromJSON(plain, "{\"Name\":\"x\",\"Unknown\":1,\"Count\":\"5\"}"));
+            Assert.Equal("x", plain.Name);
+            Assert.Equal(5, plain.Count);
+            Assert.True(STLittleSerialize.SetObjPropertyFromJSON(plain, "{\"When\":\"2020-01-02\"}"));
+            Assert.Equal(new DateTime(2020, 1, 2), plain.When);
+            Assert.False(STLittleSerialize.SetObjPropertyFromJSON(plain, "not json"));
+            Assert.Throws<InvalidOperationException>(() => STLittleSerialize.SetObjPropertyFromJSON(plain, "{\"Unknown\":1}", true));
+        }
+
+        [Fact]
+        public void R7_SetExtraPropertyTakesPairsOrJSON()
+        {
+            var plain = new Plain();
+            Assert.False(STLittleSerialize.SetExtraProperty(plain, "Name", "y", "Nope", 1, "Count", "7"));
+            Assert.Equal("y", plain.Name);
+            Assert.Equal(7, plain.Count);
+            Assert.False(STLittleSerialize.SetExtraProperty(plain, "Name"));
+            Assert.True(STLittleSerialize.SetExtraProperty(plain, "{\"Name\":\"z\"}"));
+            Assert.Equal("z", plain.Name);
+        }
+
+        [Fact]
+        public void R7_CloneObjectPropertyCopiesMatchingNames()
+        {
+            var plain = new Plain();
+            Assert.True(STLittleSerialize.CloneObjectProperty(new Item { Name = "n", Count = 2 }, plain));
+            Assert.Equal("n", plain.Name);
+            Assert.Equal(2, plain.Count);
+            var item = new Item();
+            Assert.False(STLittleSerialize.CloneObjectProperty(new Plain { Name = "m" }, item));
+            Assert.Equal("m", item.Name);
+        }
+
+        [Fact]
+        public void R7_CleanForJSONEscapes()
+        {
+            Assert.Equal("a\\\"b\\/c\\\\\\n\\u0001", "a\"b/c\\\n\u0001".cleanForJSON());
+            Assert.Equal("", STLittleSerialize.cleanForJSON(null));
+        }
+    }
+}
