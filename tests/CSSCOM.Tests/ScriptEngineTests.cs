@@ -1,8 +1,30 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.IO;
 using CSCOMServer;
+using CSScriptLibrary;
+using Microsoft.CSharp;
 using Xunit;
 
 namespace CSSCOM.Tests
 {
+    // What a host hands in: its interface (answers STGet and the resolvers) and its progress window.
+    public class HostRecorder : MarshalByRefObject, IstSysInterface, IStCompileProgress
+    {
+        public List<string> Calls = new List<string>();
+        public object AssemblyAnswer, SourceAnswer;
+        public object STGet(string aText) { return "got " + aText; }
+        public object STPut(string aText) { return null; }
+        public object STScriptAssemblyResolver(object[] aParams) { Calls.Add("asm:" + string.Join("|", aParams)); return AssemblyAnswer; }
+        public object STScriptSourceResolver(object[] aParams) { Calls.Add("src:" + string.Join("|", aParams)); return SourceAnswer; }
+        public void Show() { Calls.Add("Show"); }
+        public void Hide() { Calls.Add("Hide"); }
+        public void SetHeader(string aHeader, string aText) { Calls.Add("SetHeader"); }
+        public void SetProgressText(string aProgresText) { Calls.Add(aProgresText); }
+        public void SetError(string aShort, string aDetail) { Calls.Add("SetError:" + aDetail); }
+    }
+
     public class ScriptEngineTests
     {
         const string Script = @"using System;
@@ -10,17 +32,254 @@ public class Script
 {
     public static string Main(string[] args) { return AppDomain.CurrentDomain.FriendlyName + "":"" + string.Join(""+"", args); }
     public static string Run(string[] args) { return ""Run:"" + args.Length; }
+    public static object Make(string[] args) { return new System.IO.MemoryStream(); }
 }";
+        static readonly string Host = AppDomain.CurrentDomain.FriendlyName;
+        static readonly string OutDir = Path.GetDirectoryName(typeof(CSCOMClass).Assembly.Location);
+
+        static string NewDir()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "csscom-" + Guid.NewGuid().ToString("N"))).FullName;
+        }
 
         [Fact]
         public void E1_CompilesAndRunsEntryPointsInHostDomain()
         {
             var com = new CSCOMClass();
             Assert.True(com.LoadScript(Script), com.GetErrors());
-            string host = System.AppDomain.CurrentDomain.FriendlyName;
-            Assert.Equal(host + ":a+b", com.ExecuteEntryPointFull(new object[] { "a", "b" }));
-            Assert.Equal(host + ":c+d", com.ExecuteEntryPoint("c d", "*.Main"));
+            Assert.False(com.isDomainCompilation());
+            Assert.Equal(Host + ":a+b", com.ExecuteEntryPointFull(new object[] { "a", "b" }));
+            Assert.Equal(Host + ":c+d", com.ExecuteEntryPoint("c d", "*.Main"));
             Assert.Equal("Run:2", com.ExecuteEntryPointCustom(new object[] { "x", "y", "Script.Run" }));
+        }
+
+        [Fact]
+        public void E2_NamedDomainRunsIsReusedSwitchedAndUnloaded()
+        {
+            var com = new CSCOMClass();
+            Assert.True(com.DoCompileScript(Script, false, "E2"), com.GetErrors());
+            Assert.True(com.isDomainCompilation());
+            string key = com.GetLastDomainKey();
+            Assert.Equal("E2:a+b", com.ExecuteEntryPoint("a b", "*.Main"));
+            Assert.Equal("E2:c", com.ExecuteEntryPointFull(new object[] { "c" }));
+
+            Assert.True(com.DoCompileScript(Script, false, "E2"));
+            Assert.Equal(key, com.GetLastDomainKey());
+            Assert.True(com.LoadScript(Script));
+            Assert.True(com.SetWorkDomain("E2"));
+            Assert.Equal("E2:w", com.ExecuteEntryPoint("w"));
+            Assert.True(com.LoadScript(Script));
+            Assert.False(com.SetWorkDomainByKey("nope"));
+            Assert.True(com.SetWorkDomainByKey(key));
+            Assert.Equal("E2:k", com.ExecuteEntryPoint("k"));
+
+            Assert.False(com.UnloadDomainByKey(key));
+            Assert.Equal("E2:k", com.ExecuteEntryPoint("k"));
+            Assert.True(com.UnloadDomainByKey(key));
+            Assert.False(com.UnloadDomainByKey(key));
+            Assert.Null(com.ExecuteEntryPoint("k"));
+            Assert.Contains("Nie wczytano programu", com.GetGlobalErrors());
+            Assert.Null(com.ExecuteEntryPointFull(new object[] { "k" }));
+            Assert.Contains("Nie wczytano programu", com.GetGlobalErrors());
+            Assert.False(com.SetWorkDomain("E2"));
+
+            Assert.True(com.DoCompileScript(Script, false, "E2temp"));
+            Assert.False(com.UnloadTempDomain("other"));
+            Assert.True(com.UnloadTempDomain("E2temp"));
+        }
+
+        [Fact]
+        public void E2_UnloadObjectAndEvaluatorDomains()
+        {
+            var com = new CSCOMClass();
+            Assert.True(com.DoCompileScript(Script, false, "E2obj"));
+            object made = com.ExecuteEntryPointCustom(new object[] { "x", "*.Make" });
+            Assert.True(System.Runtime.Remoting.RemotingServices.IsTransparentProxy(made));
+            Assert.True(com.UnloadObjectDomain(made));
+            Assert.Throws<AppDomainUnloadedException>(() => ((Stream)made).Length);
+            Assert.False(com.UnloadObjectDomain(null));
+            Assert.False(com.UnloadObjectDomain(new object()));
+            Assert.False(com.UnloadEvaluatorDomain());
+        }
+        [Fact]
+        public void E3_LoadsScriptFilesAndBuiltAssemblies()
+        {
+            string file = Path.Combine(NewDir(), "script.cs");
+            File.WriteAllText(file, Script);
+            var com = new CSCOMClass();
+            Assert.True(com.LoadScriptFile(file));
+            Assert.Equal(Host + ":f", com.ExecuteEntryPointFull(new object[] { "f" }));
+            Assert.True(com.LoadScriptFile(file, "E3file"));
+            Assert.Equal("E3file:g", com.ExecuteEntryPoint("g"));
+            string dll = com.GetPathToAssembly();
+
+            Assert.True(com.LoadMainAssembly(dll));
+            Assert.Equal(Host + ":h", com.ExecuteEntryPointFull(new object[] { "h" }));
+            Assert.True(com.LoadMainAssemblyDomain(dll, "E3dll"));
+            Assert.Equal("E3dll:i", com.ExecuteEntryPoint("i"));
+            Assert.False(com.LoadMainAssembly(Path.Combine(NewDir(), "missing.dll")));
+            Assert.NotEqual("", com.GetGlobalErrors());
+            Assert.True(com.UnloadTempDomain("E3file") && com.UnloadTempDomain("E3dll"));
+        }
+
+        [Fact]
+        public void E4_LibraryCompilesUseEarlierLibraries()
+        {
+            var com = new CSCOMClass();
+            Assert.True(com.CompileLibrary("public class E4Lib { public static int Two() { return 2; } }"));
+            Assert.True(com.CompileLibrary("public class E4Use { public static int Four() { return E4Lib.Two() * 2; } }"), com.GetErrors());
+            Assert.False(com.CompileLibrary("public class E4Bad { int X() { return NoSuch.Thing; } }"));
+        }
+
+        [Fact]
+        public void E5_ReportsResultsErrorsWarningsAndProgress()
+        {
+            var com = new CSCOMClass();
+            var host = new HostRecorder();
+            com.SetSystemProgress(host);
+            try
+            {
+                Assert.True(com.LoadScript("//css_ref System.Data\n" + Script));
+                Assert.False(com.HasErrors());
+                Assert.False(com.HasWarnings());
+                Assert.True(File.Exists(com.GetPathToAssembly()));
+                Assert.Equal(CSScript.GetScriptTempDir(), com.GetTargetDir());
+                Assert.StartsWith(com.GetTargetDir(), com.GetTempFiles());
+                Assert.Equal(new[] { "SetHeader", "Show", "Szukam pliku: System.Data", "Hide" }, host.Calls);
+
+                host.Calls.Clear();
+                Assert.False(com.LoadScript("public class Bad {\n  void M() {\n    int x = \"s\"; }\n}"));
+                Assert.True(com.HasErrors());
+                string errors = com.GetErrors();
+                Assert.Matches(@"\.cs\(3,\d+\): error CS0029: ", errors);
+                Assert.Equal(errors, com.GetErrors());
+                Assert.Contains("CS0029", com.GetGlobalErrors());
+                Assert.Equal("SetError:" + errors, host.Calls[2]);
+                Assert.Equal("Hide", host.Calls[3]);
+                Assert.Null(com.ExecuteEntryPoint(""));
+
+                Assert.True(com.LoadScript("public class Warn { static void M() { int unused; } }"));
+                Assert.True(com.HasWarnings());
+                Assert.False(com.HasErrors());
+            }
+            finally
+            {
+                com.SetSystemProgress(null);
+            }
+        }
+
+        static void CompileDll(string source, string dll)
+        {
+            var results = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(new string[0], dll), source);
+            Assert.False(results.Errors.HasErrors);
+        }
+
+        [Fact]
+        public void E6_SearchPathsAndHostResolvers()
+        {
+            var com = new CSCOMClass();
+            string saved = com.GetSearchDirs();
+            string dir = NewDir(), other = NewDir();
+            var host = new HostRecorder();
+            try
+            {
+                CompileDll("public class E6Lib { public static string Value() { return \"lib\"; } }", Path.Combine(dir, "E6Lib.dll"));
+                File.WriteAllText(Path.Combine(dir, "E6Inc.cs"), "public class E6Inc { public const string Text = \"inc\"; }");
+                File.WriteAllText(Path.Combine(other, "Alt.cs"), "public class E6Inc { public const string Text = \"alt\"; }");
+                com.SetSearchDirs("");
+                Assert.Equal(";" + dir, com.AddToGlobalPath(dir));
+                Assert.Equal(";" + dir, com.AddToGlobalPath(dir));
+                Assert.Equal(";" + dir, com.GetSearchDirs());
+                string script = "//css_ref E6Lib.dll\n//css_inc E6Inc.cs\npublic class S { public static string Main(string[] a) { return E6Lib.Value() + E6Inc.Text; } }";
+                Assert.True(com.LoadScript(script), com.GetErrors());
+                Assert.Equal("libinc", com.ExecuteEntryPointFull(new object[] { "" }));
+
+                com.SetSystemInterface(host);
+                Assert.True(com.LoadScript(script));
+                Assert.Equal(new[] { "asm:E6Lib.dll|" + dir + "|" + Path.Combine(dir, "E6Lib.dll"), "src:E6Inc.cs|" + dir + "|" + Path.Combine(dir, "E6Inc.cs") }, host.Calls);
+                host.SourceAnswer = Path.Combine(other, "Alt.cs");
+                Assert.True(com.LoadScript(script));
+                Assert.Equal("libalt", com.ExecuteEntryPointFull(new object[] { "" }));
+                host.AssemblyAnswer = Path.Combine(other, "None.dll");
+                Assert.False(com.LoadScript(script));
+                Assert.Contains("None.dll", com.GetErrors());
+            }
+            finally
+            {
+                com.SetSystemInterface(null);
+                com.SetSearchDirs(saved);
+            }
+        }
+
+        [Fact]
+        public void E7_SystemObjectsAndInterfacesReachScriptDomains()
+        {
+            var com = new CSCOMClass();
+            var host = new HostRecorder();
+            com.SetSystemInterface(host);
+            try
+            {
+                com.AddToGlobalPath(OutDir);
+                Assert.True(CSCOMClass.SetSystemObject("E7in", "host value"));
+                Assert.Equal("host value", CSCOMClass.GetSystemObject("E7in"));
+                Assert.True(com.DoCompileScript(@"//css_ref CSSCOM.dll
+using System;
+using CSCOMServer;
+public class S
+{
+    public static string Main(string[] a)
+    {
+        CSCOMClass.SetSystemObject(""E7out"", AppDomain.CurrentDomain.FriendlyName);
+        bool prepared = CSCOMClass.PrepareCSSCOMInterface();
+        return CSCOMClass.GetSystemObject(""E7in"") + ""|"" + prepared + ""|"" + CSCOMClass.StSysInterface.STGet(""x"");
+    }
+}", false, "E7"), com.GetErrors());
+                Assert.Equal("host value|True|got x", com.ExecuteEntryPoint("a"));
+                Assert.Equal("E7", CSCOMClass.GetSystemObject("E7out"));
+                Assert.True(com.UnloadTempDomain("E7"));
+            }
+            finally
+            {
+                com.SetSystemInterface(null);
+            }
+        }
+
+        [Fact]
+        public void E8_DebugScriptTextVersionAndDump()
+        {
+            var com = new CSCOMClass();
+            Assert.IsType<CSScript>(com.GetCSScriptObject());
+            Assert.False(com.SetDebug(true));
+            try
+            {
+                Assert.True(com.LoadScript(Script));
+                Assert.Equal(Script, com.CurrrentScript);
+                string dll = com.GetPathToAssembly();
+                Assert.True(File.Exists(dll + ".mdb") || File.Exists(Path.ChangeExtension(dll, ".pdb")));
+            }
+            finally
+            {
+                Assert.True(com.SetDebug(false));
+            }
+            var entry = System.Reflection.Assembly.GetEntryAssembly();
+            Assert.Equal(System.Diagnostics.FileVersionInfo.GetVersionInfo(entry.Location).FileVersion, CSCOMClass.CurrentProgramVersion());
+
+            var output = new StringWriter();
+            TextWriter saved = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                var item = new Item { Name = "dumped", Count = 4 };
+                Assert.Same(item, item.dump());
+                Assert.Same(item, item.print("extra"));
+            }
+            finally
+            {
+                Console.SetOut(saved);
+            }
+            Assert.Contains("Name: dumped", output.ToString());
+            Assert.Contains("Count: 4", output.ToString());
+            Assert.Contains("extra", output.ToString());
         }
     }
 }
