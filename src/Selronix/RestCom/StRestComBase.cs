@@ -238,6 +238,7 @@ namespace Selronix.RestCom
         // if no config file create new one with blank default login
         try
         {
+          _restCfg = ConfigInstanceCreator();
           SaveCfg();
         }
         catch

@@ -1,0 +1,9 @@
+using System;
+
+public class Hello
+{
+    public static string Main(string[] args)
+    {
+        return "Hello, " + string.Join(" ", args);
+    }
+}
