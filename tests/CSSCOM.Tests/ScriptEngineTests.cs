@@ -14,7 +14,8 @@ namespace CSSCOM.Tests
     {
         public List<string> Calls = new List<string>();
         public object AssemblyAnswer, SourceAnswer;
-        public object STGet(string aText) { return "got " + aText; }
+        public IstSysInterface Inner;
+        public object STGet(string aText) { Calls.Add(aText); return Inner == null ? "got " + aText : Inner.STGet(aText); }
         public object STPut(string aText) { return null; }
         public object STScriptAssemblyResolver(object[] aParams) { Calls.Add("asm:" + string.Join("|", aParams)); return AssemblyAnswer; }
         public object STScriptSourceResolver(object[] aParams) { Calls.Add("src:" + string.Join("|", aParams)); return SourceAnswer; }

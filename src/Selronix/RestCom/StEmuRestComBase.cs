@@ -228,7 +228,7 @@ namespace Selronix.RestCom
                     // The content type is therefore added to the shared header collection each
                     // time.
                     _Web.Headers.Add(HttpRequestHeader.ContentType, "application/json");
-                    result = _Web.UploadString(new Uri(url), "POST", aJSONstr);
+                    result = _Web.UploadString(new Uri(url, UriKind.Relative), "POST", aJSONstr);
                     LogToDebugView("Zwraca: " + result);
                     return result;
                 }
@@ -317,8 +317,9 @@ namespace Selronix.RestCom
                 _Web.Headers[HttpRequestHeader.ContentType] = "application/json";
                 _Web.Headers[HttpRequestHeader.Accept] = aAccept;
                 aOutBin = _Web.UploadData(url, Encoding.UTF8.GetBytes(aJSONstr));
-                // Only a JSON Accept type decodes the body as the result string. Any other Accept
-                // returns a fixed error JSON, and the raw bytes are left in aOutBin.
+                // A JSON Accept type decodes the body as the result string, and "application/bin"
+                // returns "" with the raw bytes in aOutBin. Any other Accept returns a fixed error
+                // JSON, and the raw bytes are left in aOutBin.
                 if (string.Equals(aAccept, "application/json", StringComparison.OrdinalIgnoreCase))
                 {
                     result = string.Empty;
@@ -334,6 +335,8 @@ namespace Selronix.RestCom
                     }
                     return result;
                 }
+                if (string.Equals(aAccept, "application/bin", StringComparison.OrdinalIgnoreCase))
+                    return "";
                 result = "{\"Error\":\"Odpowiedź nie spełania kryteriów formatu json\"}";
                 LogToDebugView("Zwraca: " + result);
                 LogOutBin(aOutBin);
