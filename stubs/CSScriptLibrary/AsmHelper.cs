@@ -51,7 +51,7 @@ namespace CSScriptLibrary
         }
     }
 
-    public class ScriptRunner : MarshalByRefObject
+    class ScriptRunner : MarshalByRefObject
     {
         public Assembly Assembly { get; set; }
         public string[] ProbingDirs { get; set; }

@@ -23,7 +23,6 @@ namespace CSScriptLibrary
 
     public class CompilingInfo
     {
-        public string ScriptFile;
         public CompilerResults Result;
     }
 
@@ -123,7 +122,7 @@ namespace CSScriptLibrary
             if (scriptFile.StartsWith(GetScriptTempDir()))
                 options.TempFiles.AddFile(scriptFile, true);
             CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromFile(options, sources.ToArray());
-            LastCompilingResult = new CompilingInfo { ScriptFile = scriptFile, Result = results };
+            LastCompilingResult = new CompilingInfo { Result = results };
             CompilingHistory[scriptFile] = LastCompilingResult;
 
             if (results.Errors.HasErrors)
