@@ -17,6 +17,7 @@ namespace CSSCOM.Tests
         public string Name { get; set; }
         public int Count { get; set; }
         public DateTime When { get; set; }
+        public int Field;
     }
 
     public class SerializeTests
@@ -77,6 +78,25 @@ namespace CSSCOM.Tests
             var item = new Item();
             Assert.False(STLittleSerialize.CloneObjectProperty(new Plain { Name = "m" }, item));
             Assert.Equal("m", item.Name);
+        }
+
+        [Fact]
+        public void R7_ArraysMembersAndTypes()
+        {
+            Assert.Equal("{\"param\":[\"a\",\"b\"]}", STLittleSerialize.SerializeJSON(new[] { "a", "b" }, false));
+            Assert.Equal("\"param\":[\"a\",\"b\"]", STLittleSerialize.SerializeJSON(new[] { "a", "b" }, true));
+            Assert.Equal(new[] { 1, 2 }, STLittleSerialize.DeserializeJSON_JS<int[]>("[1,2]"));
+
+            var plain = new Plain();
+            Assert.True(STLittleSerialize.SetValueToObject(plain, "Name", "p"));
+            Assert.True(STLittleSerialize.SetValueToObject(plain, "Field", 3));
+            Assert.False(STLittleSerialize.SetValueToObject(plain, "None", 1));
+            Assert.Equal("p", STLittleSerialize.GetValueFromObject(plain, "Name"));
+            Assert.Equal(3, STLittleSerialize.GetValueFromObject(plain, "Field"));
+            Assert.Null(STLittleSerialize.GetValueFromObject(plain, "None"));
+
+            Assert.Equal(typeof(Item), STLittleSerialize.FindType(typeof(Item).FullName));
+            Assert.Null(STLittleSerialize.FindType("No.Such.Type"));
         }
 
         [Fact]
