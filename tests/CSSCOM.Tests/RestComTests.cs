@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -243,6 +244,36 @@ namespace CSSCOM.Tests
             finally
             {
                 StRestComBase.AutoServerCheckTimeOut = saved;
+            }
+        }
+
+        class LogRecorder : TraceListener
+        {
+            public readonly StringBuilder Text = new StringBuilder();
+            public override void Write(string message) { lock (Text) Text.Append(message); }
+            public override void WriteLine(string message) { lock (Text) Text.AppendLine(message); }
+        }
+
+        [Fact]
+        public void R8_SetLogLevelWritesCallsThroughTrace()
+        {
+            var log = new LogRecorder();
+            Trace.Listeners.Add(log);
+            try
+            {
+                rest.SetLogLevel(100);
+                rest.FastCall("TstBaseMethods/Ping/");
+                Assert.Contains("FastCall<->TstBaseMethods/Ping/", log.Text.ToString());
+                Assert.Contains("Zwraca: {\"result\":[true]}", log.Text.ToString());
+                log.Text.Clear();
+                rest.SetLogLevel(0);
+                rest.FastCall("TstBaseMethods/Ping/");
+                Assert.Equal("", log.Text.ToString());
+            }
+            finally
+            {
+                rest.SetLogLevel(0);
+                Trace.Listeners.Remove(log);
             }
         }
     }

@@ -280,6 +280,8 @@ namespace Selronix.RestCom
 
     public void LogToDebugView(string aMsg, int aLogLevel = 100)
     {
+      if (aLogLevel <= _LogLevel)
+        System.Diagnostics.Trace.WriteLine(aMsg);
     }
 
     public string FastCall(string aMeth, string aParam = "", bool aReconect = true)
