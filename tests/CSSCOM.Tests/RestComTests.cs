@@ -156,6 +156,8 @@ namespace CSSCOM.Tests
             Assert.Equal("[\"text\",{\"Count\":2,\"Name\":\"n\"}]", Stored("_parameters"));
             rest.GetCall("TstDotNetRESTMethods/STPut/", new Item { Name = "m" }, 5);
             Assert.Equal("[{\"Count\":0,\"Name\":\"m\"},5]", Stored("_parameters"));
+            rest.PostCall("TstDotNetRESTMethods/STPut/", "text", null);
+            Assert.Equal("[\"text\",null]", Stored("_parameters"));
 
             byte[] bin;
             string text = rest.GetCallBin("TstDotNetRESTMethods/STGet/", "{\"Name\":\"r2\"}", out bin);
@@ -240,6 +242,14 @@ namespace CSSCOM.Tests
                 server.Dispose();
                 Assert.True(lost.Wait(TimeSpan.FromSeconds(30)));
                 Assert.Equal("Serwer został rozłączony !", client.LastError());
+
+                // Without an error action the message is kept for LastError, and the process lives on.
+                port = AppServerFixture.FreePort();
+                server = AppServerFixture.Start(port);
+                var quiet = new StRestComBase();
+                Assert.True(quiet.Connect(fx.Config(port: port)));
+                server.Dispose();
+                Assert.True(SpinWait.SpinUntil(() => quiet.LastError() == "Serwer został rozłączony !", TimeSpan.FromSeconds(30)));
             }
             finally
             {

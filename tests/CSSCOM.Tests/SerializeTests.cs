@@ -20,6 +20,12 @@ namespace CSSCOM.Tests
         public int Field;
     }
 
+    public class ReadOnlyName
+    {
+        public string Name { get { return "fixed"; } }
+        public int Count { get; set; }
+    }
+
     public class SerializeTests
     {
         [Theory]
@@ -32,6 +38,8 @@ namespace CSSCOM.Tests
             var back = Assert.IsType<Item>(STLittleSerialize.Deserialize(text));
             Assert.Equal("a@=>b\"/", back.Name);
             Assert.Equal(3, back.Count);
+            var when = new DateTime(2020, 1, 2, 3, 4, 5);
+            Assert.Equal(when, Assert.IsType<Plain>(STLittleSerialize.Deserialize(STLittleSerialize.Serialize(new Plain { When = when }, format))).When);
         }
 
         [Fact]
@@ -52,6 +60,8 @@ namespace CSSCOM.Tests
             Assert.Equal(5, plain.Count);
             Assert.True(STLittleSerialize.SetObjPropertyFromJSON(plain, "{\"When\":\"2020-01-02\"}"));
             Assert.Equal(new DateTime(2020, 1, 2), plain.When);
+            Assert.True(STLittleSerialize.SetObjPropertyFromJSON(plain, "{\"Name\":null}"));
+            Assert.Null(plain.Name);
             Assert.False(STLittleSerialize.SetObjPropertyFromJSON(plain, "not json"));
             Assert.Throws<InvalidOperationException>(() => STLittleSerialize.SetObjPropertyFromJSON(plain, "{\"Unknown\":1}", true));
         }
@@ -64,6 +74,8 @@ namespace CSSCOM.Tests
             Assert.Equal("y", plain.Name);
             Assert.Equal(7, plain.Count);
             Assert.False(STLittleSerialize.SetExtraProperty(plain, "Name"));
+            Assert.True(STLittleSerialize.SetExtraProperty(plain, "Name", null));
+            Assert.Null(plain.Name);
             Assert.True(STLittleSerialize.SetExtraProperty(plain, "{\"Name\":\"z\"}"));
             Assert.Equal("z", plain.Name);
         }
@@ -78,6 +90,9 @@ namespace CSSCOM.Tests
             var item = new Item();
             Assert.False(STLittleSerialize.CloneObjectProperty(new Plain { Name = "m" }, item));
             Assert.Equal("m", item.Name);
+            var readOnly = new ReadOnlyName();
+            Assert.False(STLittleSerialize.CloneObjectProperty(new Item { Name = "r", Count = 6 }, readOnly));
+            Assert.Equal(6, readOnly.Count);
         }
 
         [Fact]

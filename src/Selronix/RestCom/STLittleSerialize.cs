@@ -156,7 +156,10 @@ namespace Selronix.RestCom
         {
             T obj = Activator.CreateInstance<T>();
             MemoryStream ms = new MemoryStream(Encoding.Unicode.GetBytes(json));
-            DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType());
+            DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType(), new DataContractJsonSerializerSettings()
+            {
+                DateTimeFormat = new DateTimeFormat("yyyy-MM-dd H:mm:ss")
+            });
 
 
             obj = (T)serializer.ReadObject(ms);
@@ -189,7 +192,10 @@ namespace Selronix.RestCom
             }
 
             MemoryStream ms = new MemoryStream(Encoding.Unicode.GetBytes(json));
-            DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType());
+            DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType(), new DataContractJsonSerializerSettings()
+            {
+                DateTimeFormat = new DateTimeFormat("yyyy-MM-dd H:mm:ss")
+            });
 
             obj = serializer.ReadObject(ms);
             ms.Close();
@@ -339,7 +345,7 @@ namespace Selronix.RestCom
 
                 if (tc.CanConvertFrom(typeof(string)))
                 {
-                    object pval = tc.ConvertFrom(vals[i].ToString());
+                    object pval = vals[i] == null ? null : tc.ConvertFrom(vals[i].ToString());
                     property_info.SetValue(aObj, pval);
                 }
             }
@@ -379,7 +385,7 @@ namespace Selronix.RestCom
 
 
                 }
-                Type val_type = aParamList[j + 1].GetType();
+                Type val_type = aParamList[j + 1] == null ? property_info.PropertyType : aParamList[j + 1].GetType();
                 if (property_info.PropertyType == val_type)
                 {
                     property_info.SetValue(aObject, aParamList[j + 1]);
@@ -459,7 +465,7 @@ namespace Selronix.RestCom
             {
                 PropertyInfo to_property_info = aObjectTo.GetType().GetProperty(all_properties[j].Name);
 
-                if (to_property_info == null)
+                if (to_property_info == null || !to_property_info.CanWrite || !all_properties[j].CanRead)
                 {
                     retVal = false;
                     continue; //najwyraźniej ta przychodzaca wlasnosc jest mi niepotrzebna

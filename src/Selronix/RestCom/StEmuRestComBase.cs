@@ -220,16 +220,14 @@ namespace Selronix.RestCom
         {
             LogToDebugView("PostCall<->" + aMeth + ": " + aJSONstr);
             _lastexcept = string.Empty;
+            _prepareConnectionParams();
             try
             {
                 string result;
                 try
                 {
                     string url = _connstr + aMeth;
-                    // Headers.Add runs on every post, while other paths set this header by index.
-                    // The content type is therefore added to the shared header collection each
-                    // time.
-                    _Web.Headers.Add(HttpRequestHeader.ContentType, "application/json");
+                    _Web.Headers[HttpRequestHeader.ContentType] = "application/json";
                     result = _Web.UploadString(new Uri(url, UriKind.Relative), "POST", aJSONstr);
                     LogToDebugView("Zwraca: " + result);
                     return result;
@@ -383,7 +381,7 @@ namespace Selronix.RestCom
         /// Parameters are wrapped as {"_parameters":[...]}. Each argument whose type has
         /// [DataContract] is serialized on its own and then spliced in where the "&lt;$OBJECT&gt;"
         /// placeholder stands. The placeholders are replaced first to first, so the order matches
-        /// the arguments. A null argument throws at GetType().
+        /// the arguments. A null argument is sent as null.
         /// </summary>
         private static string SetMultiParamsToCall(object[] aMultiArgs)
         {
@@ -395,7 +393,7 @@ namespace Selronix.RestCom
             for (int i = 0; i < aMultiArgs.Length; i++)
             {
                 xparams._parameters[i] = aMultiArgs[i];
-                bool isContract = Attribute.IsDefined(aMultiArgs[i].GetType(), typeof(DataContractAttribute));
+                bool isContract = aMultiArgs[i] != null && Attribute.IsDefined(aMultiArgs[i].GetType(), typeof(DataContractAttribute));
                 if (isContract)
                 {
                     object item = xparams._parameters[i];
@@ -619,9 +617,7 @@ namespace Selronix.RestCom
         {
             if (string.IsNullOrEmpty(aProgram))
                 return "";
-            // The program name is inserted into the JSON unescaped, so a quote in the name breaks
-            // the request.
-            string response = GetCall("TstDotNetRESTMethods/STGetProgram/", "{ \"ProgramName\": \"" + aProgram + "\"}");
+            string response = GetCall("TstDotNetRESTMethods/STGetProgram/", "{ \"ProgramName\": \"" + STLittleSerialize.cleanForJSON(aProgram) + "\"}");
             return StRestComBase.GetResultJSONValue(response, "FileName");
         }
 

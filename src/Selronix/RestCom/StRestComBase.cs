@@ -143,7 +143,14 @@ namespace Selronix.RestCom
             {
               ThreadPool.QueueUserWorkItem(_ =>
               {
-                OnSessionError();
+                try
+                {
+                  OnSessionError();
+                }
+                catch (Exception ex)
+                {
+                  _lastexcept = ex.Message;
+                }
               });
             }
           }
@@ -371,11 +378,12 @@ namespace Selronix.RestCom
       WaitUntilCheckConnection();
       _lastexcept = string.Empty;
       bool lTimerEnabled = _AliveTimer.Enabled;
+      _prepareConnectionParams();
       _ProcessingCall = true;
       try
       {
         string s = _connstr + aMeth;
-        _Web.Headers.Add(HttpRequestHeader.ContentType, "application/json");
+        _Web.Headers[HttpRequestHeader.ContentType] = "application/json";
         Byte[] lResult = _Web.UploadData(new Uri(s), "POST", Encoding.UTF8.GetBytes(aJSONstr));
         string strRes = Encoding.UTF8.GetString(lResult);
         LogToDebugView("Zwraca: " + strRes, 100);
@@ -571,7 +579,7 @@ namespace Selronix.RestCom
       {
         param._parameters[i] = aMultiArgs[i];
 
-        bool isDataContract = System.Attribute.IsDefined(aMultiArgs[i].GetType(),
+        bool isDataContract = aMultiArgs[i] != null && System.Attribute.IsDefined(aMultiArgs[i].GetType(),
                                                           typeof(DataContractAttribute));
         if (isDataContract)
         {

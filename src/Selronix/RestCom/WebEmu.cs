@@ -39,6 +39,7 @@ namespace Selronix.RestCom
         public string DownloadString(string aCmd)
         {
             IntPtr lHeaders = System.Runtime.InteropServices.Marshal.AllocHGlobal(_EXTBUFFSIZE);
+            System.Runtime.InteropServices.Marshal.WriteByte(lHeaders, 0);
             try
             {
                 // The buffer address is passed as decimal text inside the JSON so the host can
@@ -57,6 +58,7 @@ namespace Selronix.RestCom
         public string UploadString(Uri uri, string v, string aJSONstr)
         {
             IntPtr lHeaders = System.Runtime.InteropServices.Marshal.AllocHGlobal(_EXTBUFFSIZE);
+            System.Runtime.InteropServices.Marshal.WriteByte(lHeaders, 0);
             try
             {
                 return (string)GetEmuRestCall("UploadString", new object[] { uri, v, aJSONstr, lHeaders.ToString(), Headers.ToString() });
@@ -77,6 +79,7 @@ namespace Selronix.RestCom
             try
             {
                 System.Runtime.InteropServices.Marshal.Copy(aInBuff, 0, lHeaders, aInBuff.Length);
+                System.Runtime.InteropServices.Marshal.WriteByte(lHeaders, aInBuff.Length, 0);
                 ret = (byte[])GetEmuRestCall("UploadData", new object[] { aCmd, aInBuff.Length.ToString(), lHeaders.ToString(), Headers.ToString() });
             }
             finally
