@@ -87,6 +87,21 @@ public class Script
             Assert.True(com.DoCompileScript(Script, false, "E2temp"));
             Assert.False(com.UnloadTempDomain("other"));
             Assert.True(com.UnloadTempDomain("E2temp"));
+
+            // Away from the component's folder, and a second script into the same domain name.
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = NewDir();
+            try
+            {
+                Assert.True(com.DoCompileScript(Script, false, "E2b"), com.GetGlobalErrors());
+                Assert.True(com.DoCompileScript(Script.Replace("\":\"", "\"=\""), false, "E2b"));
+                Assert.Equal("E2b=x", com.ExecuteEntryPoint("x"));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+            Assert.True(com.UnloadTempDomain("E2b") && com.UnloadTempDomain("E2b"));
         }
 
         [Fact]
@@ -98,6 +113,8 @@ public class Script
             Assert.True(System.Runtime.Remoting.RemotingServices.IsTransparentProxy(made));
             Assert.True(com.UnloadObjectDomain(made));
             Assert.Throws<AppDomainUnloadedException>(() => ((Stream)made).Length);
+            Assert.Null(com.ExecuteEntryPoint("x"));
+            Assert.False(com.SetWorkDomain("E2obj"));
             Assert.False(com.UnloadObjectDomain(null));
             Assert.False(com.UnloadObjectDomain(new object()));
             Assert.False(com.UnloadEvaluatorDomain());
@@ -120,6 +137,8 @@ public class Script
             Assert.Equal("E3dll:i", com.ExecuteEntryPoint("i"));
             Assert.False(com.LoadMainAssembly(Path.Combine(NewDir(), "missing.dll")));
             Assert.NotEqual("", com.GetGlobalErrors());
+            Assert.False(com.LoadMainAssemblyDomain(Path.Combine(NewDir(), "missing.dll"), "E3dll"));
+            Assert.Null(com.ExecuteEntryPoint("j"));
             Assert.True(com.UnloadTempDomain("E3file") && com.UnloadTempDomain("E3dll"));
         }
 
@@ -264,6 +283,11 @@ public class S
             }
             var entry = System.Reflection.Assembly.GetEntryAssembly();
             Assert.Equal(System.Diagnostics.FileVersionInfo.GetVersionInfo(entry.Location).FileVersion, CSCOMClass.CurrentProgramVersion());
+            // A script's domain has no entry assembly: the process's program file is read.
+            com.AddToGlobalPath(OutDir);
+            Assert.True(com.DoCompileScript("//css_ref CSSCOM.dll\npublic class V { public static string Main(string[] a) { return \"v\" + CSCOMServer.CSCOMClass.CurrentProgramVersion(); } }", false, "E8"), com.GetErrors());
+            Assert.Equal("v" + System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName).FileVersion, com.ExecuteEntryPoint("a"));
+            Assert.True(com.UnloadTempDomain("E8"));
 
             var output = new StringWriter();
             TextWriter saved = Console.Out;
