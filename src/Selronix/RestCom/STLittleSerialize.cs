@@ -117,12 +117,18 @@ namespace Selronix.RestCom
 
 
         #region SerializeJSON
-        public static string SerializeJSON(this object obj)
+        // Dates are written and read in one format.
+        static DataContractJsonSerializerSettings JsonSettings()
         {
-            var sr = new DataContractJsonSerializer(obj.GetType(), new DataContractJsonSerializerSettings()
+            return new DataContractJsonSerializerSettings()
             {
                 DateTimeFormat = new DateTimeFormat("yyyy-MM-dd H:mm:ss")
-            });
+            };
+        }
+
+        public static string SerializeJSON(this object obj)
+        {
+            var sr = new DataContractJsonSerializer(obj.GetType(), JsonSettings());
 
             var ms = new MemoryStream();
             sr.WriteObject(ms, obj);
@@ -156,10 +162,7 @@ namespace Selronix.RestCom
         {
             T obj = Activator.CreateInstance<T>();
             MemoryStream ms = new MemoryStream(Encoding.Unicode.GetBytes(json));
-            DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType(), new DataContractJsonSerializerSettings()
-            {
-                DateTimeFormat = new DateTimeFormat("yyyy-MM-dd H:mm:ss")
-            });
+            DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType(), JsonSettings());
 
 
             obj = (T)serializer.ReadObject(ms);
@@ -192,10 +195,7 @@ namespace Selronix.RestCom
             }
 
             MemoryStream ms = new MemoryStream(Encoding.Unicode.GetBytes(json));
-            DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType(), new DataContractJsonSerializerSettings()
-            {
-                DateTimeFormat = new DateTimeFormat("yyyy-MM-dd H:mm:ss")
-            });
+            DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType(), JsonSettings());
 
             obj = serializer.ReadObject(ms);
             ms.Close();
