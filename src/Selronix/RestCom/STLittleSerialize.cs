@@ -135,10 +135,7 @@ namespace Selronix.RestCom
 
             
 
-            var recorded = Encoding.UTF8.GetString(ms.ToArray());
-
-
-            return recorded;
+            return Encoding.UTF8.GetString(ms.ToArray());
 
         }
 
@@ -146,7 +143,7 @@ namespace Selronix.RestCom
         {
             STArrSerializer str_obj_to_ser = new STArrSerializer();
             str_obj_to_ser.param = str_arr;
-            string json = SerializeJSON( (object)str_obj_to_ser);
+            string json = SerializeJSON(str_obj_to_ser);
             if (aRemove)
             {
                 string json1 = json.TrimStart(new char[] { '{' });
@@ -252,9 +249,9 @@ namespace Selronix.RestCom
 
             ajlst.RemoveAt(0);
 
-            object[] sss = ajlst.ToArray();
+            object[] msg_parts = ajlst.ToArray();
 
-            string msg = String.Join(HeadSep, sss);
+            string msg = String.Join(HeadSep, msg_parts);
 
             STSerializeHeader header_obj = DeserializeJSON<STSerializeHeader>(header);
 
@@ -294,14 +291,13 @@ namespace Selronix.RestCom
             PropertyInfo[] _PropertyInfos = aObj.GetType().GetProperties(PropertyFlags);
 
             Dictionary<string, object> par_list;
-            string p = aJSON;
             try
             {
 
                 JavaScriptSerializer js = new JavaScriptSerializer();
 
 
-                par_list = js.Deserialize<Dictionary<string, object>>(p);
+                par_list = js.Deserialize<Dictionary<string, object>>(aJSON);
                 if (par_list == null)
                 {
                     if (aRiseOnError)
@@ -454,13 +450,13 @@ namespace Selronix.RestCom
         /// <summary>
         /// Klonuje properties tylko z jednego obiektu do drugiego
         /// </summary>
-        public static bool CloneObjectProperty(object aObjecFrom, object aObjectTo)
+        public static bool CloneObjectProperty(object aObjectFrom, object aObjectTo)
         {
-            if (aObjecFrom == null) return false;
+            if (aObjectFrom == null) return false;
             if (aObjectTo == null) return false;
 
             bool retVal = true;
-            PropertyInfo[] all_properties = aObjecFrom.GetType().GetProperties();
+            PropertyInfo[] all_properties = aObjectFrom.GetType().GetProperties();
             for (int j = 0; j < all_properties.Length; j++)
             {
                 PropertyInfo to_property_info = aObjectTo.GetType().GetProperty(all_properties[j].Name);
@@ -474,14 +470,14 @@ namespace Selronix.RestCom
                 }
                 if (to_property_info.PropertyType == all_properties[j].PropertyType)
                 {
-                    to_property_info.SetValue(aObjectTo, all_properties[j].GetValue(aObjecFrom));
+                    to_property_info.SetValue(aObjectTo, all_properties[j].GetValue(aObjectFrom));
                     continue;
                 }
                 TypeConverter tc = TypeDescriptor.GetConverter(to_property_info.PropertyType);
 
                 if (tc.CanConvertFrom(all_properties[j].PropertyType))
                 {
-                    object pval = tc.ConvertFrom(all_properties[j].GetValue(aObjecFrom));
+                    object pval = tc.ConvertFrom(all_properties[j].GetValue(aObjectFrom));
                     to_property_info.SetValue(aObjectTo, pval);
                 }
 

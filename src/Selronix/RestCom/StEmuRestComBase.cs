@@ -403,7 +403,7 @@ namespace Selronix.RestCom
                     xparams._parameters[i] = "<$OBJECT>";
                 }
             }
-            string json = STLittleSerialize.SerializeJSON((object)xparams);
+            string json = STLittleSerialize.SerializeJSON(xparams);
             foreach (string obj in objects)
             {
                 json = StBaseExtensionsInter.ReplaceFirst(json, "\"<$OBJECT>\"", obj);
@@ -562,9 +562,9 @@ namespace Selronix.RestCom
                 return obj as string;
             // An empty key returns the whole selected value, re-serialized as JSON.
             if (aValue == string.Empty)
-                return (string)serializer.Serialize(obj);
+                return serializer.Serialize(obj);
             if (obj.ContainsKey(aValue))
-                result = (string)obj[aValue];
+                result = obj[aValue];
             return result;
         }
 
@@ -627,7 +627,7 @@ namespace Selronix.RestCom
             // case.
             if (aScriptPrgInfo.StartFileName.ToUpper() != aDotNetStartFile.ToUpper())
                 return false;
-            string response = GetCall("TstDotNetRESTMethods/STCheckProgram/", STLittleSerialize.SerializeJSON((object)aScriptPrgInfo));
+            string response = GetCall("TstDotNetRESTMethods/STCheckProgram/", STLittleSerialize.SerializeJSON(aScriptPrgInfo));
             // This is a text match on "true", not a parsed boolean.
             return response.Contains("true");
         }

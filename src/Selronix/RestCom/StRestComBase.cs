@@ -867,13 +867,13 @@ namespace Selronix.RestCom
         return null;
 
       string lFileName = aFileName.cleanForJSON();
-      StScriptFileInfo lAlienFileInfo = new StScriptFileInfo();
+      StScriptFileInfo lFileInfo = new StScriptFileInfo();
       string lResult = GetCall("TstDotNetRESTMethods/STGetFile/", "{ \"FileName\": \"" + lFileName + "\"}");
-      lAlienFileInfo.FileName = aFileName;
-      lAlienFileInfo.CRC = GetResultJSONValue(lResult, "CRC");
-      lAlienFileInfo.Date = GetResultJSONValue(lResult, "DATE");
-      lAlienFileInfo.content = GetResultJSONValue(lResult, "Content");
-      return lAlienFileInfo;
+      lFileInfo.FileName = aFileName;
+      lFileInfo.CRC = GetResultJSONValue(lResult, "CRC");
+      lFileInfo.Date = GetResultJSONValue(lResult, "DATE");
+      lFileInfo.content = GetResultJSONValue(lResult, "Content");
+      return lFileInfo;
     }
 
     public string STCheckClientUpdate(string aVersion)

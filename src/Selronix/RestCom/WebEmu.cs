@@ -55,13 +55,13 @@ namespace Selronix.RestCom
             }
         }
 
-        public string UploadString(Uri uri, string v, string aJSONstr)
+        public string UploadString(Uri aUri, string aMethod, string aJSONstr)
         {
             IntPtr lHeaders = System.Runtime.InteropServices.Marshal.AllocHGlobal(_EXTBUFFSIZE);
             System.Runtime.InteropServices.Marshal.WriteByte(lHeaders, 0);
             try
             {
-                return (string)GetEmuRestCall("UploadString", new object[] { uri, v, aJSONstr, lHeaders.ToString(), Headers.ToString() });
+                return (string)GetEmuRestCall("UploadString", new object[] { aUri, aMethod, aJSONstr, lHeaders.ToString(), Headers.ToString() });
             }
             finally
             {
