@@ -72,7 +72,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R1_ConnectGivesSessionAndDisconnectEndsIt()
+        public void ConnectGivesSessionAndDisconnectEndsIt()
         {
             Assert.Same(rest, StRestComBase.GetRestCom());
             string session = StRestComBase.GetWebCl().ResponseHeaders["Pragma"];
@@ -95,7 +95,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R1_PasswordFromSettingsEnvironmentOrHash()
+        public void PasswordFromSettingsEnvironmentOrHash()
         {
             Connects(false, fx.Config("wrong"));
             Environment.SetEnvironmentVariable("login", AppServerFixture.Login);
@@ -115,7 +115,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R1_SettingsFileIsLoadedSavedAndWrittenBlankWhenMissing()
+        public void SettingsFileIsLoadedSavedAndWrittenBlankWhenMissing()
         {
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
             new StRestComBase().SaveCfg(file, fx.Config());
@@ -147,7 +147,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R2_CallsAndErrorFrames()
+        public void CallsAndErrorFrames()
         {
             Assert.Equal("{\"result\":[true]}", rest.FastCall("TstBaseMethods/Ping/"));
             Assert.Equal("{\"result\":[true]}", rest.PostCall("TstDotNetRESTMethods/STPut/", "{\"r2\":\"posted\"}"));
@@ -181,7 +181,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R3_StoredValuesFilesTablesAndStreams()
+        public void StoredValuesFilesTablesAndStreams()
         {
             byte[] file = File.ReadAllBytes(Path.Combine(AppServerFixture.DataDir, "update/update.dat"));
             Assert.Null(rest.StRESTPut("{\"r3\":\"stored\"}"));
@@ -201,7 +201,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R4_ProgramsFilesAndClientUpdates()
+        public void ProgramsFilesAndClientUpdates()
         {
             Assert.Equal("programs/Hello/Hello.cs", rest.GetDotNetProgram("Hello"));
             Assert.Equal("", rest.GetDotNetProgram("Nope"));
@@ -225,7 +225,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R5_AliveTimerReportsLostServer()
+        public void AliveTimerReportsLostServer()
         {
             int port = AppServerFixture.FreePort();
             Server server = AppServerFixture.Start(port);
@@ -265,7 +265,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R8_SetLogLevelWritesCallsThroughTrace()
+        public void SetLogLevelWritesCallsThroughTrace()
         {
             var log = new LogRecorder();
             Trace.Listeners.Add(log);

@@ -44,7 +44,7 @@ public class Script
         }
 
         [Fact]
-        public void E1_CompilesAndRunsEntryPointsInHostDomain()
+        public void CompilesAndRunsEntryPointsInHostDomain()
         {
             var com = new CSCOMClass();
             Assert.True(com.LoadScript(Script), com.GetErrors());
@@ -55,104 +55,104 @@ public class Script
         }
 
         [Fact]
-        public void E2_NamedDomainRunsIsReusedSwitchedAndUnloaded()
+        public void NamedDomainRunsIsReusedSwitchedAndUnloaded()
         {
             var com = new CSCOMClass();
-            Assert.True(com.DoCompileScript(Script, false, "E2"), com.GetErrors());
+            Assert.True(com.DoCompileScript(Script, false, "Named"), com.GetErrors());
             Assert.True(com.isDomainCompilation());
             string key = com.GetLastDomainKey();
-            Assert.Equal("E2:a+b", com.ExecuteEntryPoint("a b", "*.Main"));
-            Assert.Equal("E2:c", com.ExecuteEntryPointFull(new object[] { "c" }));
+            Assert.Equal("Named:a+b", com.ExecuteEntryPoint("a b", "*.Main"));
+            Assert.Equal("Named:c", com.ExecuteEntryPointFull(new object[] { "c" }));
 
-            Assert.True(com.DoCompileScript(Script, false, "E2"));
+            Assert.True(com.DoCompileScript(Script, false, "Named"));
             Assert.Equal(key, com.GetLastDomainKey());
             Assert.True(com.LoadScript(Script));
-            Assert.True(com.SetWorkDomain("E2"));
-            Assert.Equal("E2:w", com.ExecuteEntryPoint("w"));
+            Assert.True(com.SetWorkDomain("Named"));
+            Assert.Equal("Named:w", com.ExecuteEntryPoint("w"));
             Assert.True(com.LoadScript(Script));
             Assert.False(com.SetWorkDomainByKey("nope"));
             Assert.True(com.SetWorkDomainByKey(key));
-            Assert.Equal("E2:k", com.ExecuteEntryPoint("k"));
+            Assert.Equal("Named:k", com.ExecuteEntryPoint("k"));
 
             Assert.False(com.UnloadDomainByKey(key));
-            Assert.Equal("E2:k", com.ExecuteEntryPoint("k"));
+            Assert.Equal("Named:k", com.ExecuteEntryPoint("k"));
             Assert.True(com.UnloadDomainByKey(key));
             Assert.False(com.UnloadDomainByKey(key));
             Assert.Null(com.ExecuteEntryPoint("k"));
             Assert.Contains("Nie wczytano programu", com.GetGlobalErrors());
             Assert.Null(com.ExecuteEntryPointFull(new object[] { "k" }));
             Assert.Contains("Nie wczytano programu", com.GetGlobalErrors());
-            Assert.False(com.SetWorkDomain("E2"));
+            Assert.False(com.SetWorkDomain("Named"));
 
-            Assert.True(com.DoCompileScript(Script, false, "E2temp"));
+            Assert.True(com.DoCompileScript(Script, false, "NamedTemp"));
             Assert.False(com.UnloadTempDomain("other"));
-            Assert.True(com.UnloadTempDomain("E2temp"));
+            Assert.True(com.UnloadTempDomain("NamedTemp"));
 
             // Away from the component's folder, and a second script into the same domain name.
             string cwd = Environment.CurrentDirectory;
             Environment.CurrentDirectory = NewDir();
             try
             {
-                Assert.True(com.DoCompileScript(Script, false, "E2b"), com.GetGlobalErrors());
-                Assert.True(com.DoCompileScript(Script.Replace("\":\"", "\"=\""), false, "E2b"));
-                Assert.Equal("E2b=x", com.ExecuteEntryPoint("x"));
+                Assert.True(com.DoCompileScript(Script, false, "NamedSecond"), com.GetGlobalErrors());
+                Assert.True(com.DoCompileScript(Script.Replace("\":\"", "\"=\""), false, "NamedSecond"));
+                Assert.Equal("NamedSecond=x", com.ExecuteEntryPoint("x"));
             }
             finally
             {
                 Environment.CurrentDirectory = cwd;
             }
-            Assert.True(com.UnloadTempDomain("E2b") && com.UnloadTempDomain("E2b"));
+            Assert.True(com.UnloadTempDomain("NamedSecond") && com.UnloadTempDomain("NamedSecond"));
         }
 
         [Fact]
-        public void E2_UnloadObjectAndEvaluatorDomains()
+        public void UnloadObjectAndEvaluatorDomains()
         {
             var com = new CSCOMClass();
-            Assert.True(com.DoCompileScript(Script, false, "E2obj"));
+            Assert.True(com.DoCompileScript(Script, false, "ObjectDomain"));
             object made = com.ExecuteEntryPointCustom(new object[] { "x", "*.Make" });
             Assert.True(System.Runtime.Remoting.RemotingServices.IsTransparentProxy(made));
             Assert.True(com.UnloadObjectDomain(made));
             Assert.Throws<AppDomainUnloadedException>(() => ((Stream)made).Length);
             Assert.Null(com.ExecuteEntryPoint("x"));
-            Assert.False(com.SetWorkDomain("E2obj"));
+            Assert.False(com.SetWorkDomain("ObjectDomain"));
             Assert.False(com.UnloadObjectDomain(null));
             Assert.False(com.UnloadObjectDomain(new object()));
             Assert.False(com.UnloadEvaluatorDomain());
         }
         [Fact]
-        public void E3_LoadsScriptFilesAndBuiltAssemblies()
+        public void LoadsScriptFilesAndBuiltAssemblies()
         {
             string file = Path.Combine(NewDir(), "script.cs");
             File.WriteAllText(file, Script);
             var com = new CSCOMClass();
             Assert.True(com.LoadScriptFile(file));
             Assert.Equal(Host + ":f", com.ExecuteEntryPointFull(new object[] { "f" }));
-            Assert.True(com.LoadScriptFile(file, "E3file"));
-            Assert.Equal("E3file:g", com.ExecuteEntryPoint("g"));
+            Assert.True(com.LoadScriptFile(file, "FileDomain"));
+            Assert.Equal("FileDomain:g", com.ExecuteEntryPoint("g"));
             string dll = com.GetPathToAssembly();
 
             Assert.True(com.LoadMainAssembly(dll));
             Assert.Equal(Host + ":h", com.ExecuteEntryPointFull(new object[] { "h" }));
-            Assert.True(com.LoadMainAssemblyDomain(dll, "E3dll"));
-            Assert.Equal("E3dll:i", com.ExecuteEntryPoint("i"));
+            Assert.True(com.LoadMainAssemblyDomain(dll, "DllDomain"));
+            Assert.Equal("DllDomain:i", com.ExecuteEntryPoint("i"));
             Assert.False(com.LoadMainAssembly(Path.Combine(NewDir(), "missing.dll")));
             Assert.NotEqual("", com.GetGlobalErrors());
-            Assert.False(com.LoadMainAssemblyDomain(Path.Combine(NewDir(), "missing.dll"), "E3dll"));
+            Assert.False(com.LoadMainAssemblyDomain(Path.Combine(NewDir(), "missing.dll"), "DllDomain"));
             Assert.Null(com.ExecuteEntryPoint("j"));
-            Assert.True(com.UnloadTempDomain("E3file") && com.UnloadTempDomain("E3dll"));
+            Assert.True(com.UnloadTempDomain("FileDomain") && com.UnloadTempDomain("DllDomain"));
         }
 
         [Fact]
-        public void E4_LibraryCompilesUseEarlierLibraries()
+        public void LibraryCompilesUseEarlierLibraries()
         {
             var com = new CSCOMClass();
-            Assert.True(com.CompileLibrary("public class E4Lib { public static int Two() { return 2; } }"));
-            Assert.True(com.CompileLibrary("public class E4Use { public static int Four() { return E4Lib.Two() * 2; } }"), com.GetErrors());
-            Assert.False(com.CompileLibrary("public class E4Bad { int X() { return NoSuch.Thing; } }"));
+            Assert.True(com.CompileLibrary("public class FirstLib { public static int Two() { return 2; } }"));
+            Assert.True(com.CompileLibrary("public class SecondLib { public static int Four() { return FirstLib.Two() * 2; } }"), com.GetErrors());
+            Assert.False(com.CompileLibrary("public class BadLib { int X() { return NoSuch.Thing; } }"));
         }
 
         [Fact]
-        public void E5_ReportsResultsErrorsWarningsAndProgress()
+        public void ReportsResultsErrorsWarningsAndProgress()
         {
             var com = new CSCOMClass();
             var host = new HostRecorder();
@@ -195,7 +195,7 @@ public class Script
         }
 
         [Fact]
-        public void E6_SearchPathsAndHostResolvers()
+        public void SearchPathsAndHostResolvers()
         {
             var com = new CSCOMClass();
             string saved = com.GetSearchDirs();
@@ -203,20 +203,20 @@ public class Script
             var host = new HostRecorder();
             try
             {
-                CompileDll("public class E6Lib { public static string Value() { return \"lib\"; } }", Path.Combine(dir, "E6Lib.dll"));
-                File.WriteAllText(Path.Combine(dir, "E6Inc.cs"), "public class E6Inc { public const string Text = \"inc\"; }");
-                File.WriteAllText(Path.Combine(other, "Alt.cs"), "public class E6Inc { public const string Text = \"alt\"; }");
+                CompileDll("public class RefLib { public static string Value() { return \"lib\"; } }", Path.Combine(dir, "RefLib.dll"));
+                File.WriteAllText(Path.Combine(dir, "IncText.cs"), "public class IncText { public const string Text = \"inc\"; }");
+                File.WriteAllText(Path.Combine(other, "Alt.cs"), "public class IncText { public const string Text = \"alt\"; }");
                 com.SetSearchDirs("");
                 Assert.Equal(";" + dir, com.AddToGlobalPath(dir));
                 Assert.Equal(";" + dir, com.AddToGlobalPath(dir));
                 Assert.Equal(";" + dir, com.GetSearchDirs());
-                string script = "//css_ref E6Lib.dll\n//css_inc E6Inc.cs\npublic class S { public static string Main(string[] a) { return E6Lib.Value() + E6Inc.Text; } }";
+                string script = "//css_ref RefLib.dll\n//css_inc IncText.cs\npublic class S { public static string Main(string[] a) { return RefLib.Value() + IncText.Text; } }";
                 Assert.True(com.LoadScript(script), com.GetErrors());
                 Assert.Equal("libinc", com.ExecuteEntryPointFull(new object[] { "" }));
 
                 com.SetSystemInterface(host);
                 Assert.True(com.LoadScript(script));
-                Assert.Equal(new[] { "asm:E6Lib.dll|" + dir + "|" + Path.Combine(dir, "E6Lib.dll"), "src:E6Inc.cs|" + dir + "|" + Path.Combine(dir, "E6Inc.cs") }, host.Calls);
+                Assert.Equal(new[] { "asm:RefLib.dll|" + dir + "|" + Path.Combine(dir, "RefLib.dll"), "src:IncText.cs|" + dir + "|" + Path.Combine(dir, "IncText.cs") }, host.Calls);
                 host.SourceAnswer = Path.Combine(other, "Alt.cs");
                 Assert.True(com.LoadScript(script));
                 Assert.Equal("libalt", com.ExecuteEntryPointFull(new object[] { "" }));
@@ -232,7 +232,7 @@ public class Script
         }
 
         [Fact]
-        public void E7_SystemObjectsAndInterfacesReachScriptDomains()
+        public void SystemObjectsAndInterfacesReachScriptDomains()
         {
             var com = new CSCOMClass();
             var host = new HostRecorder();
@@ -240,8 +240,8 @@ public class Script
             try
             {
                 com.AddToGlobalPath(OutDir);
-                Assert.True(CSCOMClass.SetSystemObject("E7in", "host value"));
-                Assert.Equal("host value", CSCOMClass.GetSystemObject("E7in"));
+                Assert.True(CSCOMClass.SetSystemObject("hostValue", "host value"));
+                Assert.Equal("host value", CSCOMClass.GetSystemObject("hostValue"));
                 Assert.True(com.DoCompileScript(@"//css_ref CSSCOM.dll
 using System;
 using CSCOMServer;
@@ -249,14 +249,14 @@ public class S
 {
     public static string Main(string[] a)
     {
-        CSCOMClass.SetSystemObject(""E7out"", AppDomain.CurrentDomain.FriendlyName);
+        CSCOMClass.SetSystemObject(""scriptDomain"", AppDomain.CurrentDomain.FriendlyName);
         bool prepared = CSCOMClass.PrepareCSSCOMInterface();
-        return CSCOMClass.GetSystemObject(""E7in"") + ""|"" + prepared + ""|"" + CSCOMClass.StSysInterface.STGet(""x"");
+        return CSCOMClass.GetSystemObject(""hostValue"") + ""|"" + prepared + ""|"" + CSCOMClass.StSysInterface.STGet(""x"");
     }
-}", false, "E7"), com.GetErrors());
+}", false, "Shared"), com.GetErrors());
                 Assert.Equal("host value|True|got x", com.ExecuteEntryPoint("a"));
-                Assert.Equal("E7", CSCOMClass.GetSystemObject("E7out"));
-                Assert.True(com.UnloadTempDomain("E7"));
+                Assert.Equal("Shared", CSCOMClass.GetSystemObject("scriptDomain"));
+                Assert.True(com.UnloadTempDomain("Shared"));
             }
             finally
             {
@@ -265,7 +265,7 @@ public class S
         }
 
         [Fact]
-        public void E8_DebugScriptTextVersionAndDump()
+        public void DebugScriptTextVersionAndDump()
         {
             var com = new CSCOMClass();
             Assert.IsType<CSScript>(com.GetCSScriptObject());
@@ -285,9 +285,9 @@ public class S
             Assert.Equal(System.Diagnostics.FileVersionInfo.GetVersionInfo(entry.Location).FileVersion, CSCOMClass.CurrentProgramVersion());
             // A script's domain has no entry assembly: the process's program file is read.
             com.AddToGlobalPath(OutDir);
-            Assert.True(com.DoCompileScript("//css_ref CSSCOM.dll\npublic class V { public static string Main(string[] a) { return \"v\" + CSCOMServer.CSCOMClass.CurrentProgramVersion(); } }", false, "E8"), com.GetErrors());
+            Assert.True(com.DoCompileScript("//css_ref CSSCOM.dll\npublic class V { public static string Main(string[] a) { return \"v\" + CSCOMServer.CSCOMClass.CurrentProgramVersion(); } }", false, "Version"), com.GetErrors());
             Assert.Equal("v" + System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName).FileVersion, com.ExecuteEntryPoint("a"));
-            Assert.True(com.UnloadTempDomain("E8"));
+            Assert.True(com.UnloadTempDomain("Version"));
 
             var output = new StringWriter();
             TextWriter saved = Console.Out;

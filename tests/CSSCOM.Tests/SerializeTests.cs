@@ -31,7 +31,7 @@ namespace CSSCOM.Tests
         [Theory]
         [InlineData("JSON")]
         [InlineData("XML")]
-        public void R7_SerializeKeepsTypeHeaderAndRoundTrips(string format)
+        public void SerializeKeepsTypeHeaderAndRoundTrips(string format)
         {
             string text = STLittleSerialize.Serialize(new Item { Name = "a@=>b\"/", Count = 3 }, format);
             Assert.Contains("\"Format\":\"" + format + "\"", text);
@@ -43,7 +43,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R7_SerializeRejectsUnknownFormatAndType()
+        public void SerializeRejectsUnknownFormatAndType()
         {
             Assert.Throws<ArgumentException>(() => STLittleSerialize.Serialize(new Item(), "YAML"));
             string text = STLittleSerialize.Serialize(new Item(), "JSON").Replace(typeof(Item).FullName, "No.Such.Type");
@@ -52,7 +52,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R7_SetObjPropertyFromJSONSetsKnownAndReportsUnknown()
+        public void SetObjPropertyFromJSONSetsKnownAndReportsUnknown()
         {
             var plain = new Plain();
             Assert.False(STLittleSerialize.SetObjPropertyFromJSON(plain, "{\"Name\":\"x\",\"Unknown\":1,\"Count\":\"5\"}"));
@@ -67,7 +67,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R7_SetExtraPropertyTakesPairsOrJSON()
+        public void SetExtraPropertyTakesPairsOrJSON()
         {
             var plain = new Plain();
             Assert.False(STLittleSerialize.SetExtraProperty(plain, "Name", "y", "Nope", 1, "Count", "7"));
@@ -81,7 +81,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R7_CloneObjectPropertyCopiesMatchingNames()
+        public void CloneObjectPropertyCopiesMatchingNames()
         {
             var plain = new Plain();
             Assert.True(STLittleSerialize.CloneObjectProperty(new Item { Name = "n", Count = 2 }, plain));
@@ -96,7 +96,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R7_ArraysMembersAndTypes()
+        public void ArraysMembersAndTypes()
         {
             Assert.Equal("{\"param\":[\"a\",\"b\"]}", STLittleSerialize.SerializeJSON(new[] { "a", "b" }, false));
             Assert.Equal("\"param\":[\"a\",\"b\"]", STLittleSerialize.SerializeJSON(new[] { "a", "b" }, true));
@@ -115,7 +115,7 @@ namespace CSSCOM.Tests
         }
 
         [Fact]
-        public void R7_CleanForJSONEscapes()
+        public void CleanForJSONEscapes()
         {
             Assert.Equal("a\\\"b\\/c\\\\\\n\\u0001", "a\"b/c\\\n\u0001".cleanForJSON());
             Assert.Equal("", STLittleSerialize.cleanForJSON(null));
